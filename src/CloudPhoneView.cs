@@ -245,6 +245,11 @@ namespace ZalveLix.Views.CloudPhone
         {
         }
 
+        private void BtnSyncOp_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.ShowSyncOpTips();
+        }
+
         /// <summary>
         /// Loaded can run again after Unloaded, so handlers are added here and removed there to
         /// keep one registration each.
