@@ -174,7 +174,7 @@ namespace ZalveLix.Views.CloudPhone
         /// Handlers are kept in fields so the same instances can be removed in Unloaded.
         /// </summary>
         System.Windows.Input.MouseButtonEventHandler leftDownHandler;
-        System.Windows.Input.MouseButtonEventHandler lefUpHandler;
+        System.Windows.Input.MouseButtonEventHandler leftUpHandler;
         System.Windows.Input.MouseEventHandler moveHandler;
         System.Windows.Input.MouseEventHandler leaveHandler;
 
@@ -200,7 +200,7 @@ namespace ZalveLix.Views.CloudPhone
             this.SizeChanged += MultiWinMonitorView_SizeChanged;
 
             leftDownHandler = new(MainGrid_MouseLeftButtonDown);
-            lefUpHandler = new(MainGrid_MouseLeftButtonUp);
+            leftUpHandler = new(MainGrid_MouseLeftButtonUp);
             moveHandler = new(MainGrid_MouseMove);
             leaveHandler = new(MainGrid_MouseLeave);
         }
@@ -260,7 +260,7 @@ namespace ZalveLix.Views.CloudPhone
             // has already marked the mouse event handled; without it the drag box would miss
             // events.
             MainGrid.AddHandler(Grid.MouseLeftButtonDownEvent, leftDownHandler, true);
-            MainGrid.AddHandler(Grid.MouseLeftButtonUpEvent, lefUpHandler, true);
+            MainGrid.AddHandler(Grid.MouseLeftButtonUpEvent, leftUpHandler, true);
             MainGrid.AddHandler(Grid.MouseMoveEvent, moveHandler, true);
             MainGrid.AddHandler(Grid.MouseLeaveEvent, leaveHandler, true);
 
@@ -282,7 +282,7 @@ namespace ZalveLix.Views.CloudPhone
         private void MultiWinMonitorView_Unloaded(object sender, RoutedEventArgs e)
         {
             MainGrid.RemoveHandler(Grid.MouseLeftButtonDownEvent, leftDownHandler);
-            MainGrid.RemoveHandler(Grid.MouseLeftButtonUpEvent, lefUpHandler);
+            MainGrid.RemoveHandler(Grid.MouseLeftButtonUpEvent, leftUpHandler);
             MainGrid.RemoveHandler(Grid.MouseMoveEvent, moveHandler);
             MainGrid.RemoveHandler(Grid.MouseLeaveEvent, leaveHandler);
             GC.Collect();
