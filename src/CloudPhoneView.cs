@@ -361,8 +361,8 @@ namespace ZalveLix.Views.CloudPhone
             // The brand is set both on the view model and on its model before Ok, so what is shown
             // and what is submitted agree.
             ViewModel.Brand = brand;
-            ViewModel.m.brand = brand;
-            ViewModel.m.executeType = 4;
+            ViewModel.Parameter.brand = brand;
+            ViewModel.Parameter.executeType = 4;
             ViewModel.Ok();
         }
     }

@@ -74,7 +74,7 @@ namespace ZalveLix.ViewModels.CloudPhone
     {
         public PhoneParameterView View { get; set; }
         public string userCardId { get; set; }
-        public PhoneParameter m { get; } = new();
+        public PhoneParameter Parameter { get; } = new();
 
         private string _Brand;
         public string Brand { get => _Brand; set => Set(ref _Brand, value); }
@@ -94,7 +94,7 @@ namespace ZalveLix.ViewModels.CloudPhone
 
         public async Task Ok()
         {
-            (await CloudPhoneClient.Http.PostAsJsonAsync($"phones/{userCardId}/parameter", m)).EnsureSuccessStatusCode();
+            (await CloudPhoneClient.Http.PostAsJsonAsync($"phones/{userCardId}/parameter", Parameter)).EnsureSuccessStatusCode();
         }
     }
 

@@ -54,8 +54,8 @@ namespace ZalveLix.Tests
 
             // What PhoneParameterView.Grid_MouseLeftButtonDown does with the brand row it is given.
             vm.Brand = brand;
-            vm.m.brand = brand;
-            vm.m.executeType = 4;
+            vm.Parameter.brand = brand;
+            vm.Parameter.executeType = 4;
             await vm.Ok();
 
             var after = new MultiWinMonitorViewModel();
