@@ -138,7 +138,7 @@ namespace ZalveLix.Views.CloudPhone
                 return;
             }
 
-            ViewModel?.SizeChanged();
+            ViewModel.SizeChanged();
         }
 
         private void MachineMonitorItemView_MouseDown(object sender, MouseButtonEventArgs e)
@@ -148,7 +148,7 @@ namespace ZalveLix.Views.CloudPhone
                 return;
             }
 
-            ViewModel?.ClickOpenStreamWindow(e);
+            ViewModel.ClickOpenStreamWindow(e);
         }
     }
 }
@@ -399,9 +399,8 @@ namespace ZalveLix.Views.CloudPhone
             // control object remains.
             Window.Close();
 
-            var ss = ckSelected.IsChecked.Value;
             // Nothing is written when the box is unchecked, so the tip is shown again next time.
-            if (ss)
+            if (ckSelected.IsChecked.Value)
             {
                 // The fixed id '1' with REPLACE keeps a single row, so repeated opt-outs overwrite
                 // instead of adding rows.
