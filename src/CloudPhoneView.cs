@@ -1,15 +1,12 @@
 using System;
-using System.Net.Http;
-using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using ZalveLix.Foundation;
+using ZalveLix.Foundation.Controls;
 using ZalveLix.Foundation.Extensions;
 using ZalveLix.ViewModels.CloudPhone;
 using ZalveLix.ViewModels.Common;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace ZalveLix.Views.CloudPhone
 {
@@ -173,13 +170,13 @@ namespace ZalveLix.Views.CloudPhone
         /// <summary>
         /// Handlers are kept in fields so the same instances can be removed in Unloaded.
         /// </summary>
-        System.Windows.Input.MouseButtonEventHandler leftDownHandler;
-        System.Windows.Input.MouseButtonEventHandler leftUpHandler;
-        System.Windows.Input.MouseEventHandler moveHandler;
-        System.Windows.Input.MouseEventHandler leaveHandler;
+        MouseButtonEventHandler leftDownHandler;
+        MouseButtonEventHandler leftUpHandler;
+        MouseEventHandler moveHandler;
+        MouseEventHandler leaveHandler;
 
         private ScrollViewer _ScrollViewer = null;
-        private ZalveLix.Foundation.Controls.VVirtualizingWrapPanel _VirtualizingPanel = null;
+        private VVirtualizingWrapPanel _VirtualizingPanel = null;
 
         /// <summary>
         /// The panel is reset before scrolling so it re-lays out from the first item instead of
@@ -268,7 +265,7 @@ namespace ZalveLix.Views.CloudPhone
             // once the control is loaded, so they are looked up here rather than in the
             // constructor.
             _ScrollViewer = VItemsControl.FindVisualChild<ScrollViewer>();
-            _VirtualizingPanel = VItemsControl.FindVisualChild<ZalveLix.Foundation.Controls.VVirtualizingWrapPanel>();
+            _VirtualizingPanel = VItemsControl.FindVisualChild<VVirtualizingWrapPanel>();
 
             // If the DataContext is not a MultiWinMonitorViewModel, ViewModel stays null and every
             // mouse handler does nothing.
